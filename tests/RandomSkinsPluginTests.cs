@@ -59,7 +59,7 @@ public class RandomSkinsPluginTests {
 		CharacterModel.RendererInfo[] zenitsu = skins[1].rendererInfos;
 		Assert.Equal(renderers.Take(3), zenitsu.Skip(2).Select(info => info.renderer));
 		Assert.All(zenitsu.Skip(2), info => Assert.Equal((null, ShadowCastingMode.Off), (info.defaultMaterial, info.defaultShadowCastingMode)));
-		Assert.Equal(2, skins[3].rendererInfos.Length);
+		Assert.All(skins.Skip(2), skin => Assert.Equal(2, skin.rendererInfos.Length));
 		Assert.True(ScriptableObject.CreateInstance<SkinDef>().awoken);
 	}
 
