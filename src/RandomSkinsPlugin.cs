@@ -20,6 +20,8 @@ public class RandomSkinsPlugin : BaseUnityPlugin {
 	}
 
 	static AssetBundle assetBundle;
+	// The bundle reads its assets from this stream, so it stays open as long as the bundle.
+	static Stream assetBundleStream;
     static readonly List<Material> materialsWithRoRShader = new();
 
 	void Start() {
@@ -27,9 +29,8 @@ public class RandomSkinsPlugin : BaseUnityPlugin {
 
 		// The resource name is the default namespace plus the embedded file name; if it does not
 		// match, the stream is null and the bundle load fails.
-		using(Stream ab = Assembly.GetExecutingAssembly().GetManifestResourceStream("RandomSkins.obmeviorandomskins")) {
-			assetBundle = AssetBundle.LoadFromStream(ab);
-		}
+		assetBundleStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("RandomSkins.obmeviorandomskins");
+		assetBundle = AssetBundle.LoadFromStream(assetBundleStream);
 
 		// Catalog needs to be available
 		BodyCatalog.availability.CallWhenAvailable(BodyCatalogInit);

@@ -79,17 +79,20 @@ namespace UnityEngine {
 
 	public class Sprite : Object {}
 
-	// Holds no art: each path asked for gets a blank asset named after it, the same object every time.
+	// Holds no art: each path asked for gets a blank asset named after it, the same object every time. A bundle loaded
+	// from a stream reads each new asset from it, so the stream must stay open as long as the bundle is used.
 	public class AssetBundle : Object {
 		readonly Dictionary<string, Object> assets = new();
+		Stream stream;
 
 		public static AssetBundle LoadFromStream(Stream stream) {
 			ArgumentNullException.ThrowIfNull(stream);
-			return new AssetBundle();
+			return new AssetBundle {stream = stream};
 		}
 
 		public T LoadAsset<T>(string name) where T : Object, new() {
 			if(!assets.TryGetValue(name, out Object asset)) {
+				stream?.Seek(0, SeekOrigin.Begin);
 				assets[name] = asset = new T {name = name};
 			}
 			return (T)asset;
