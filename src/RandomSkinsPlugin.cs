@@ -119,14 +119,14 @@ public class RandomSkinsPlugin : BaseUnityPlugin {
 
 		try { // Catch Exceptions to output a warning
 			GameObject bodyPrefab = BodyCatalog.FindBodyPrefab(bodyPrefabName);
-			// The explicit bool conversion uses Unity's null check, which also treats destroyed
+			// The bool conversion uses Unity's null check, which also treats destroyed
 			// objects as missing.
-			if(!(bool)bodyPrefab) {
+			if(!bodyPrefab) {
 				InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin because \"{bodyPrefabName}\" doesn't exist");
 				return;
 			}
 			ModelLocator modelLocator = bodyPrefab.GetComponent<ModelLocator>();
-			if(!(bool)modelLocator) {
+			if(!modelLocator) {
 				InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyPrefabName}\" because it doesn't have \"{nameof(ModelLocator)}\" component");
 				return;
 			}
@@ -134,8 +134,8 @@ public class RandomSkinsPlugin : BaseUnityPlugin {
 			// If modelTransform is null this throws, and the generic catch below logs it and skips
 			// the skin.
 			GameObject model = modelLocator.modelTransform.gameObject;
-			ModelSkinController modelSkinController = (bool)model ? model.GetComponent<ModelSkinController>() : null;
-			if(!(bool)modelSkinController) {
+			ModelSkinController modelSkinController = model ? model.GetComponent<ModelSkinController>() : null;
+			if(!modelSkinController) {
 				InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyPrefabName}\" because it doesn't have \"{nameof(ModelSkinController)}\" component");
 				return;
 			}
@@ -235,19 +235,19 @@ public class RandomSkinsPlugin : BaseUnityPlugin {
 			// Same steps as the Zenitsu skin with two renderers, renderers 3 and 4, which share
 			// one material.
 			GameObject bodyPrefab = BodyCatalog.FindBodyPrefab(bodyPrefabName);
-			if(!(bool)bodyPrefab) {
+			if(!bodyPrefab) {
 				InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin because \"{bodyPrefabName}\" doesn't exist");
 				return;
 			}
 			ModelLocator modelLocator = bodyPrefab.GetComponent<ModelLocator>();
-			if(!(bool)modelLocator) {
+			if(!modelLocator) {
 				InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyPrefabName}\" because it doesn't have \"{nameof(ModelLocator)}\" component");
 				return;
 			}
 
 			GameObject model = modelLocator.modelTransform.gameObject;
-			ModelSkinController modelSkinController = (bool)model ? model.GetComponent<ModelSkinController>() : null;
-			if(!(bool)modelSkinController) {
+			ModelSkinController modelSkinController = model ? model.GetComponent<ModelSkinController>() : null;
+			if(!modelSkinController) {
 				InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyPrefabName}\" because it doesn't have \"{nameof(ModelSkinController)}\" component");
 				return;
 			}
@@ -313,19 +313,19 @@ public class RandomSkinsPlugin : BaseUnityPlugin {
 
 		try { // Catch Exceptions to output a warning
 			GameObject bodyPrefab = BodyCatalog.FindBodyPrefab(bodyPrefabName);
-			if(!(bool)bodyPrefab) {
+			if(!bodyPrefab) {
 				InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin because \"{bodyPrefabName}\" doesn't exist");
 				return;
 			}
 			ModelLocator modelLocator = bodyPrefab.GetComponent<ModelLocator>();
-			if(!(bool)modelLocator) {
+			if(!modelLocator) {
 				InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyPrefabName}\" because it doesn't have \"{nameof(ModelLocator)}\" component");
 				return;
 			}
 
 			GameObject model = modelLocator.modelTransform.gameObject;
-			ModelSkinController modelSkinController = (bool)model ? model.GetComponent<ModelSkinController>() : null;
-			if(!(bool)modelSkinController) {
+			ModelSkinController modelSkinController = model ? model.GetComponent<ModelSkinController>() : null;
+			if(!modelSkinController) {
 				InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyPrefabName}\" because it doesn't have \"{nameof(ModelSkinController)}\" component");
 				return;
 			}
