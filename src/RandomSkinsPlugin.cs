@@ -217,7 +217,7 @@ public class RandomSkinsPlugin : BaseUnityPlugin {
 			// The catalog keeps its own per-body skin array, and Array.Resize created a new one,
 			// so the catalog entry must be pointed at the grown array or it would not list the
 			// added skin.
-			RoR2.BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(bodyPrefab)] = modelSkinController.skins;
+			BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(bodyPrefab)] = modelSkinController.skins;
 		} catch(FieldException field) {
 			InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyPrefabName}\"");
 			InstanceLogger.LogWarning("Field causing issue: " + field.Message);
@@ -297,7 +297,7 @@ public class RandomSkinsPlugin : BaseUnityPlugin {
 
 			Array.Resize(ref modelSkinController.skins, modelSkinController.skins.Length + 1);
 			modelSkinController.skins[modelSkinController.skins.Length - 1] = skin;
-			RoR2.BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(bodyPrefab)] = modelSkinController.skins;
+			BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(bodyPrefab)] = modelSkinController.skins;
 		} catch(FieldException field) {
 			InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyPrefabName}\"");
 			InstanceLogger.LogWarning("Field causing issue: " + field.Message);
@@ -375,7 +375,7 @@ public class RandomSkinsPlugin : BaseUnityPlugin {
 
 			Array.Resize(ref modelSkinController.skins, modelSkinController.skins.Length + 1);
 			modelSkinController.skins[modelSkinController.skins.Length - 1] = skin;
-			RoR2.BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(bodyPrefab)] = modelSkinController.skins;
+			BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(bodyPrefab)] = modelSkinController.skins;
 		} catch(FieldException field) {
 			InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyPrefabName}\"");
 			InstanceLogger.LogWarning("Field causing issue: " + field.Message);
